@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+/// <summary>
+/// Both static tables start null and must be assigned before any lookup.
+/// </summary>
+class TallyRegistry
+{
+    internal static System.Collections.Generic.Dictionary<string, int> PrimaryTallies;
+
+    internal static System.Collections.Generic.Dictionary<string, int> SecondaryTallies;
+}
