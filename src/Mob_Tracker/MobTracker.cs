@@ -569,8 +569,7 @@ namespace Mob_Tracker
                 {
                     // The map name goes into the URL as is. LoadAsync returns at once, and
                     // MyPB_LoadCompleted redraws the HUD when the image arrives.
-                    MyPB.ImageLocation = "http://mobtracker.example/Maps/" + Combo2.Text[args.Index] + ".png";
-                    MyPB.LoadAsync();
+                    MyPB.LoadAsync("http://mobtracker.example/Maps/" + Combo2.Text[args.Index] + ".png");
                 }
 
             }
