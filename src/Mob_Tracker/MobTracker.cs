@@ -844,7 +844,7 @@ namespace Mob_Tracker
                 XMLFileHandle.WriteEndElement();
 
                 XMLFileHandle.WriteStartElement("MobMaxTime");
-                XMLFileHandle.WriteString(Convert.ToInt32(MobMaxTime.Minutes).ToString());
+                XMLFileHandle.WriteString(Convert.ToInt32(MobMaxTime.TotalMinutes).ToString());
                 XMLFileHandle.WriteEndElement();
 
                 XMLFileHandle.WriteStartElement("ShowMap");
@@ -1117,7 +1117,7 @@ namespace Mob_Tracker
                                 // rectangle.
                                 mHud.DrawImage(MyIMG, new Rectangle(0, 0, MapHUDWidth, MapHUDHeight));
                             }
-                            if (MyPB != null)
+                            if (MyPB.Image != null)
                             {
                                 mHud.DrawImage(MyPB.Image, new Rectangle(0, 0, MapHUDWidth, MapHUDHeight), 0);
                             }
