@@ -27,6 +27,7 @@ namespace Mob_Tracker.Tests
             + "<LogServer><Name>127.0.0.1</Name><Port>21354</Port></LogServer><ShowArrows>True</ShowArrows><MobMaxTime>30</MobMaxTime>";
 
         readonly string root = Path.Combine(Path.GetTempPath(), "mobtracker-" + Guid.NewGuid().ToString("N"));
+        readonly string folder;
         readonly StringWriter chat = new StringWriter();
         readonly TextWriter console = Console.Out;
         readonly UdpClient sightings = Receiver(21354);
@@ -34,22 +35,21 @@ namespace Mob_Tracker.Tests
         bool loaded;
 
         public MobTracker Plugin { get; private set; }
-        public string Folder { get; private set; }
 
         /// <summary>Settings elements given here come first, so they win over the base ones.</summary>
         public Session(string settings = "")
         {
-            Folder = Path.Combine(root, "Quillmoor Addons", "Mob Tracker");
-            Directory.CreateDirectory(Folder);
-            File.WriteAllText(Path.Combine(Folder, "MobTrackerSettings.xml"), "<PluginSettings>" + settings + BaseSettings + "</PluginSettings>");
+            folder = Path.Combine(root, "Quillmoor Addons", "Mob Tracker");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "MobTrackerSettings.xml"), "<PluginSettings>" + settings + BaseSettings + "</PluginSettings>");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", root);
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             Console.SetOut(chat);
             Load();
         }
 
-        public string Settings { get { return File.ReadAllText(Path.Combine(Folder, "MobTrackerSettings.xml")); } }
-        public string ErrorLog { get { return File.ReadAllText(Path.Combine(Folder, "MobTrackerErrorLog.txt")); } }
+        public string Settings { get { return File.ReadAllText(Path.Combine(folder, "MobTrackerSettings.xml")); } }
+        public string ErrorLog { get { return File.ReadAllText(Path.Combine(folder, "MobTrackerErrorLog.txt")); } }
 
         public void Load()
         {
