@@ -884,8 +884,8 @@ namespace Mob_Tracker
         StringCollection TrackLikeMobList;
 
         /// <summary>
-        /// Appends to Combo1, ActiveMobGroups, Listbox2 and MobGroups. Nothing here clears them
-        /// first.
+        /// Refills Combo1, ActiveMobGroups, Listbox2 and MobGroups from the settings file, once it
+        /// has been read.
         /// </summary>
         private void LoadMobList()
         {
@@ -903,6 +903,11 @@ namespace Mob_Tracker
                 // A missing or unreadable settings file throws here, leaving the defaults and no
                 // UDP clients. The null checks before each Send then skip sending.
                 xmlDoc.Load(SettingsFileSpec);
+                // A later login in the same session reads the file again into emptied lists.
+                Combo1.Clear();
+                ActiveMobGroups.Clear();
+                Listbox2.Clear();
+                MobGroups.Clear();
 
                 XmlNodeList MobNames = xmlDoc.SelectNodes("/PluginSettings/MobNames/Name");
                 if (MobNames != null)
@@ -997,7 +1002,9 @@ namespace Mob_Tracker
 
 
                 // The constructor resolves the host and fixes the default remote endpoint, which
-                // lets the two-argument Send work later.
+                // lets the two-argument Send work later. A later login closes the earlier clients.
+                if (UDPServer != null) { UDPServer.Close(); }
+                if (UDPRareServer != null) { UDPRareServer.Close(); }
                 UDPServer = new UdpClient(ServerName, ServerPort);
                 // Rare finds go to the same host on RareServerPort, which is not read from the
                 // settings.
@@ -1572,9 +1579,11 @@ namespace Mob_Tracker
                 // A null resolver stops DTDs and external entities inside the downloaded document
                 // from being fetched.
                 xmlDoc.XmlResolver = null;
-                // This is a synchronous download. Everything after this line in Startup runs only
-                // if it succeeds.
-                xmlDoc.Load("http://mobtracker.example/MobSpawnMapList.xml");
+                // This is a synchronous download. A failure is logged and leaves the document
+                // empty, so the rest of Startup still runs and the settings file names the log
+                // server.
+                try { xmlDoc.Load("http://mobtracker.example/MobSpawnMapList.xml"); }
+                catch (Exception ex) { errorLogging.LogError(errorLogFile, ex); }
 
                 // Tells the timer to copy the map names into Combo2 on a later tick.
                 MapListPending = true;

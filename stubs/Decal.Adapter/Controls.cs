@@ -118,6 +118,13 @@ namespace Decal.Adapter.Wrappers
             }
         }
 
+        public void Clear()
+        {
+            texts.Clear();
+            data.Clear();
+            selected = -1;
+        }
+
         public void Choose(int index)
         {
             Selected = index;

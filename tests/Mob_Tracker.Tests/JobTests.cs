@@ -1,3 +1,4 @@
+using System.Net;
 using Decal.Adapter.Wrappers;
 using Xunit;
 
@@ -28,6 +29,25 @@ namespace Mob_Tracker.Tests
                 s.Plugin.Core.HotkeySystem.Press("Next Tracked Mob");
                 Assert.Equal("", s.Take());
             }
+
+            // With the map list out of reach the plugin still loads, logs why, and tracks.
+            IWebProxy proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+            try
+            {
+                using (Session s = new Session())
+                {
+                    s.Login();
+                    s.Spawn(101, "Wolf", 1, 1);
+                    Assert.Equal("Wolf|1.00|1.00|0|TD|Hero", s.Sighting());
+                    Assert.Equal("{Wolf (1.00N 1.00E)}", s.Control<ListWrapper>("Listbox1").ToString());
+                    Assert.Contains("WebException", s.ErrorLog);
+                }
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+            }
         }
 
         [Fact]
@@ -54,6 +74,12 @@ namespace Mob_Tracker.Tests
                 s.Plugin.Core.HotkeySystem.Press("Next Tracked Mob");
                 Assert.Contains("No mobs are being tracked.", s.Take());
                 Assert.False(s.Until(() => s.Take().Contains("Timer event")));
+
+                // Logging in again reads the settings anew, not on top of the first login's.
+                s.Login();
+                Assert.Contains("[chat 5] Sending mob spawn data to 127.0.0.1:21354", s.Take());
+                Assert.Equal("{*Wolf}", s.Control<ChoiceWrapper>("Combo1").ToString());
+                Assert.Equal("{True | Undead; False | Bandits}", s.Control<ListWrapper>("Listbox2").ToString());
             }
         }
 
