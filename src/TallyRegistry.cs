@@ -5,7 +5,7 @@ using System.Collections.Generic;
 /// </summary>
 class TallyRegistry
 {
-    internal static System.Collections.Generic.Dictionary<string, int> PrimaryTallies;
+    internal static Dictionary<string, int> PrimaryTallies;
 
-    internal static System.Collections.Generic.Dictionary<string, int> SecondaryTallies;
+    internal static Dictionary<string, int> SecondaryTallies;
 }
