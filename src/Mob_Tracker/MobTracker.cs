@@ -1369,9 +1369,9 @@ namespace Mob_Tracker
             {
                 if (CL.Length > 2)
                 {
-                    // Converts a percent to 0-255. 50 gives 127.5, which Convert.ToByte rounds to
-                    // the even 128; 100 gives 255. Values above 100 or below 0 overflow the byte
-                    // and land in the catch.
+                    // Converts a percent to 0-255. 50 gives 127.49999999999999 in doubles, which
+                    // Convert.ToByte rounds to 127; 100 gives 255. Values above 100 or below 0
+                    // overflow the byte and land in the catch.
                     byte Alpha = Convert.ToByte(Convert.ToDouble(CL[2]) * 2.55);
                     MapHUDAlpha = Alpha;
                     DestroyHUD();
@@ -1427,13 +1427,13 @@ namespace Mob_Tracker
             {
                 if (CL.Length > 2)
                 {
-                    // Uses the same percent scaling as SetMapAlpha, so 50 becomes 128.
+                    // Uses the same percent scaling as SetMapAlpha, so 50 becomes 127.
                     byte Alpha = Convert.ToByte(Convert.ToDouble(CL[2]) * 2.55);
                     // The old alpha byte is cleared first so the OR below does not merge the two
                     // values.
                     ArrowColor &= (0x00FFFFFF);
-                    // The byte widens to int before shifting, and 128 << 24 sets the sign bit. So
-                    // 0x90A0A0A0 at 50 percent becomes 0x80A0A0A0.
+                    // The byte widens to int before shifting, and an alpha of 128 or more sets the
+                    // sign bit. So 0x90A0A0A0 at 50 percent becomes 0x7FA0A0A0.
                     ArrowColor |= (Alpha << 24);
                     Display("Arrow alpha set to:" + Alpha.ToString(), false);
                     SaveMobList();
